@@ -5,8 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using UnityEngine;
-using UnityEngine.Rendering;
-using static RPCCommands.MessageHandler;
+using static BepinControl.RPCCommands.MessageHandler;
 
 namespace BepinControl.Effects;
 
@@ -37,7 +36,7 @@ public class CloseAllDoors : BaseEffect
 
         try
         {
-            PriroTiaMod.ActionQueue.Enqueue(() =>
+            CrowdControlMod.ActionQueue.Enqueue(() =>
             {
                 try
                 {
@@ -113,7 +112,7 @@ public class CloseAllDoors : BaseEffect
         }
         catch (Exception e)
         {
-            PriroTiaMod.mls.LogError($"Unexpected error: {e.Message}");
+            CrowdControlMod.mls.LogError($"Unexpected error: {e.Message}");
             tcs.TrySetResult(false);
         }
 

@@ -1,6 +1,6 @@
 using Photon.Pun;
 using System;
-using static RPCCommands.MessageHandler;
+using static BepinControl.RPCCommands.MessageHandler;
 
 namespace BepinControl.Effects;
 
@@ -82,7 +82,7 @@ public class PlayerKillEffect : BaseEffect
         }
         catch (Exception ex)
         {
-            PriroTiaMod.mls.LogError($"Error executing KillPlayer: {ex.Message}");
+            CrowdControlMod.mls.LogError($"Error executing KillPlayer: {ex.Message}");
             success = false;
         }
 

@@ -1,10 +1,8 @@
 using System;
 using System.Threading;
 using BepInEx;
-using HarmonyLib;
 using MyBox;
 using Photon.Pun;
-using Steamworks.Data;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using BepInEx.Logging;
-using CrowdControl.Common;
-using CrowdControl.Games.Packs;
 using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using REPOLib.Modules;

@@ -1,5 +1,4 @@
 using Photon.Pun;
-using Steamworks.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using REPOLib.Modules;
 using UnityEngine;
-using static RPCCommands.MessageHandler;
+using static BepinControl.RPCCommands.MessageHandler;
 
 namespace BepinControl.Effects;
 
@@ -40,7 +39,7 @@ public class PlayerVoiceOverrideEffect : BaseEffect
                 return;
             }
             
-            PriroTiaMod.ActionQueue.Enqueue(() =>
+            CrowdControlMod.ActionQueue.Enqueue(() =>
             {
                 try
                 {
@@ -58,13 +57,13 @@ public class PlayerVoiceOverrideEffect : BaseEffect
                 }
                 catch (Exception e)
                 {
-                    PriroTiaMod.mls.LogError($"Error overriding voice: {e}");
+                    CrowdControlMod.mls.LogError($"Error overriding voice: {e}");
                 }
             });
         }
         catch (Exception e)
         {
-            PriroTiaMod.mls.LogError($"Error overriding voice: {e}!");
+            CrowdControlMod.mls.LogError($"Error overriding voice: {e}!");
         }
     }
 
@@ -119,7 +118,7 @@ public class PlayerVoiceOverrideEffect : BaseEffect
                 0,
                 avatarID,
                 avatarID,
-                data: new Dictionary<string, object>
+                payload: new Dictionary<string, object>
                 {
                     { "pitch", pitchcode },
                     { "duration", secs },
@@ -128,7 +127,7 @@ public class PlayerVoiceOverrideEffect : BaseEffect
         }
         catch (Exception e)
         {
-            PriroTiaMod.mls.LogError($"Error sending message to host: {e}");
+            CrowdControlMod.mls.LogError($"Error sending message to host: {e}");
         }
 
         // The PITCH timer is what blocks a second request for secs * 1000 ms. It starts even if

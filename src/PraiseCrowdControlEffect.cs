@@ -1,4 +1,3 @@
-using HarmonyLib;
 using Photon.Pun;
 using System;
 using System.Collections.Generic;
@@ -7,7 +6,6 @@ using System.Threading;
 using UnityEngine;
 using BepinControl.Effects;
 using System.Runtime.CompilerServices;
-using CrowdControl.Common;
 using BepInEx;
 using Newtonsoft.Json;
 using Random = UnityEngine.Random;

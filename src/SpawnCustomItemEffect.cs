@@ -1,11 +1,9 @@
 using Photon.Pun;
 using System;
 using System.Threading.Tasks;
-using static RPCCommands.MessageHandler;
+using static BepinControl.RPCCommands.MessageHandler;
 using System.Linq;
 using System.Collections.Generic;
-using UnityEngine.Rendering;
-using UnityEngine.Assertions;
 using REPOLib.Modules;
 using MyBox;
 using UnityEngine;
@@ -28,7 +26,7 @@ public class SpawnCustomItemEffect : BaseEffect
             int avatarviewID = message.targetActor;
             string item = Convert.ToString(message.payload["item"]);
 
-            PlayerAvatar playerAvatar = await HelperUtils.FindPlayerAvatarByNumber(avatarviewID, onlyalive: true);
+            PlayerAvatar playerAvatar = await HelperUtils.FindPlayerAvatarByNumber(avatarviewID, ignoreDead: true);
 
             if (playerAvatar == null)
             {
@@ -43,7 +41,7 @@ public class SpawnCustomItemEffect : BaseEffect
 
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            PriroTiaMod.ActionQueue.Enqueue(() =>
+            CrowdControlMod.ActionQueue.Enqueue(() =>
             {
                 try
                 {
@@ -54,7 +52,7 @@ public class SpawnCustomItemEffect : BaseEffect
                 }
                 catch (Exception ex)
                 {
-                    PriroTiaMod.mls.LogInfo($"Failed to spawn item: {ex}");
+                    CrowdControlMod.mls.LogInfo($"Failed to spawn item: {ex}");
                     tcs.TrySetResult(false);
                 }
             });
@@ -68,7 +66,7 @@ public class SpawnCustomItemEffect : BaseEffect
         }
         catch (Exception ex)
         {
-            PriroTiaMod.mls.LogInfo($"Failed to process spawn data: {ex}");
+            CrowdControlMod.mls.LogInfo($"Failed to process spawn data: {ex}");
             RPCCommands.MessageHandler.SendResponse(
                 message.id,
                 message.senderID,
@@ -81,7 +79,7 @@ public class SpawnCustomItemEffect : BaseEffect
         CrowdResponse.Status status = CrowdResponse.Status.STATUS_SUCCESS;
         string msg = "";
         // Every player needs the custom prefabs, so this is refused until they are initialized.
-        if (!PriroTiaMod.customPrefabsInitialized) {
+        if (!CrowdControlMod.customPrefabsInitialized) {
             return CreateResponse(
                 CrowdResponse.Status.STATUS_FAILURE, 
                 "Unable to Spawn custom items. All players require the mod for this.");
@@ -101,7 +99,7 @@ public class SpawnCustomItemEffect : BaseEffect
         bool random = request.code.ToLowerInvariant().Contains("random");
         int senderID = PhotonNetwork.LocalPlayer.ActorNumber;
         // With random set, the target is any living player, not necessarily the sender.
-        PlayerAvatar avatar = HelperUtils.FindPlayerAvatarByNumber(senderID, onlyalive: true, randomPlayer: random).Result;
+        PlayerAvatar avatar = HelperUtils.FindPlayerAvatarByNumber(senderID, ignoreDead: true, returnRandom: random).Result;
 
         if (avatar == null)
         {
@@ -132,7 +130,7 @@ public class SpawnCustomItemEffect : BaseEffect
                     request.GetReqID(),
                     senderID,
                     targetPlayerActorNum,
-                    data: new Dictionary<string, object>
+                    payload: new Dictionary<string, object>
                     {
                         { "item", item },
                     });
@@ -151,7 +149,7 @@ public class SpawnCustomItemEffect : BaseEffect
 
         // The on-screen notice is queued only after the host confirmed success.
         if (status == CrowdResponse.Status.STATUS_SUCCESS) {
-            PriroTiaMod.ActionQueue.Enqueue(() =>
+            CrowdControlMod.ActionQueue.Enqueue(() =>
             {
                 MissionUI.Instance?.MissionText(
                     "CC Spawned " + item + (random ? " on " + photonView.Owner.NickName : ""), 
@@ -167,7 +165,7 @@ public class SpawnCustomItemEffect : BaseEffect
     public static bool SpawnItem(string item, Vector3 playerPosition, Vector3 playerForward, Quaternion rotation)
     {
         bool success = false;
-        PriroTiaMod.ActionQueue.Enqueue(() =>
+        CrowdControlMod.ActionQueue.Enqueue(() =>
         {
             try {
                 // Spawn 1 unit ahead. If something lies within 1.5 units ahead, spawn 1 unit
@@ -198,15 +196,15 @@ public class SpawnCustomItemEffect : BaseEffect
                 switch (item)
                 {
                     case "Bread":
-                        prefab = PriroTiaMod.breadPrefab;
+                        prefab = CrowdControlMod.breadPrefab;
                         spawnPath = "Valuables/Bread";
                         break;
                     case "Milk":
-                        prefab = PriroTiaMod.milkPrefab;
+                        prefab = CrowdControlMod.milkPrefab;
                         spawnPath = "Valuables/Milk";
                         break;
                     case "Eggs":
-                        prefab = PriroTiaMod.eggsPrefab;
+                        prefab = CrowdControlMod.eggsPrefab;
                         spawnPath = "Valuables/Eggs";
                         break;
                 }
@@ -225,7 +223,7 @@ public class SpawnCustomItemEffect : BaseEffect
             }
             catch (Exception ex)
             {
-                PriroTiaMod.mls.LogInfo($"Failed to spawn item: {ex}");
+                CrowdControlMod.mls.LogInfo($"Failed to spawn item: {ex}");
             }
         });
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
-using static RPCCommands.MessageHandler;
+using static BepinControl.RPCCommands.MessageHandler;
 
 namespace BepinControl.Effects;
 
@@ -34,7 +34,7 @@ public class SpawnEnemyEffect : BaseEffect
                 "Invalid enemy name");
         }
 
-        PlayerAvatar avatar = HelperUtils.FindPlayerAvatarByNumber(senderID, onlyalive:true).Result;
+        PlayerAvatar avatar = HelperUtils.FindPlayerAvatarByNumber(senderID, ignoreDead: true).Result;
 
         if (avatar == null)
         {
@@ -89,7 +89,7 @@ public class SpawnEnemyEffect : BaseEffect
                     request.id,
                     senderID,
                     targetPlayerActorNum,
-                    data: new Dictionary<string, object>
+                    payload: new Dictionary<string, object>
                     {
                         { "enemy", enemy },
                     });
@@ -163,14 +163,14 @@ public class SpawnEnemyEffect : BaseEffect
 
         if (status == CrowdResponse.Status.STATUS_SUCCESS)
         {
-            if(PriroTiaMod.PriroTiaConfig.spawnEnemyMsg.Value){
+            if(CrowdControlMod.CrowdControlConfig.spawnEnemyMsg.Value){
                 // This source is never completed, so each Wait below is a plain delay of 2005 or
                 // 1005 ms. Execute therefore returns about 3 s after a success when the notice is
                 // enabled.
                 var earlyTriggerTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
                 
-                PriroTiaMod.ActionQueue.Enqueue(() =>
+                CrowdControlMod.ActionQueue.Enqueue(() =>
                 {
                     MissionUI.Instance?.MissionText(
                         "CC Enemy spawn incomming...", 
@@ -181,7 +181,7 @@ public class SpawnEnemyEffect : BaseEffect
 
                 earlyTriggerTcs.Task.Wait(2005);
 
-                PriroTiaMod.ActionQueue.Enqueue(() =>
+                CrowdControlMod.ActionQueue.Enqueue(() =>
                 {
                     MissionUI.Instance?.MissionText(
                         "CC You should run or hide.", 
@@ -192,7 +192,7 @@ public class SpawnEnemyEffect : BaseEffect
 
                 earlyTriggerTcs.Task.Wait(1005);
 
-                PriroTiaMod.ActionQueue.Enqueue(() =>
+                CrowdControlMod.ActionQueue.Enqueue(() =>
                 {
                     MissionUI.Instance?.MissionText(
                         "CC Spawned " + enemy + (random ? " on " + photonView.Owner.NickName : ""), 
@@ -215,7 +215,7 @@ public class SpawnEnemyEffect : BaseEffect
         {
             PlayerAvatar playerAvatar = await HelperUtils.FindPlayerAvatarByNumber(
                 message.targetActor,
-                onlyalive: true
+                ignoreDead: true
             );
 
             if (playerAvatar == null)
@@ -242,12 +242,12 @@ public class SpawnEnemyEffect : BaseEffect
 
             string enemy = Convert.ToString(message.payload["enemy"]);
 
-            PriroTiaMod.ActionQueue.Enqueue(() =>
+            CrowdControlMod.ActionQueue.Enqueue(() =>
             {
                 try
                 {
                     string search = $"Enemy - {enemy}";
-                    PriroTiaMod.mls.LogInfo($"spawning {enemy} : {search}");
+                    CrowdControlMod.mls.LogInfo($"spawning {enemy} : {search}");
                     // Matches on the first spawn object's PrefabName only, and the first match is
                     // spawned. An enemy with no spawn objects throws here and is reported as
                     // failure.
@@ -257,17 +257,17 @@ public class SpawnEnemyEffect : BaseEffect
 
                     foreach (EnemySetup k in Enemies.AllEnemies)
                     {
-                        PriroTiaMod.mls.LogInfo($"entry {k.spawnObjects[0].PrefabName}");
+                        CrowdControlMod.mls.LogInfo($"entry {k.spawnObjects[0].PrefabName}");
                     }
 
                     if (slowWalkers.Count == 0)
                     {
-                        PriroTiaMod.mls.LogInfo("could not find enemy");
+                        CrowdControlMod.mls.LogInfo("could not find enemy");
                         // Thrown only to reach the catch that sends the failure response.
                         throw new Exception();
                     }
 
-                    PriroTiaMod.mls.LogInfo("calling spawnenemy");
+                    CrowdControlMod.mls.LogInfo("calling spawnenemy");
                     // Spawns at the target's position and facing.
                     Enemies.SpawnEnemy(
                         slowWalkers[0],
