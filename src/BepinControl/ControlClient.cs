@@ -1478,9 +1478,9 @@ namespace BepinControl
                 CrowdControlMod.mls.LogInfo("Success: All checks passed");
             }
 
-            // Effect visibility is sent once all checks pass; after that, updatedEffects keeps it
-            // from being sent again on each tick.
-            if (!updatedEffects)
+            // Effect visibility is sent once all checks pass, then again only when the player
+            // count changes, not on each tick.
+            if (!updatedEffects || playerCount != GameDirector.instance.PlayerList.Count)
             {
                 updateEffects();
             }
@@ -1533,6 +1533,9 @@ namespace BepinControl
         private void ClientLoop()
         {
             if(CrowdControlMod.CrowdControlConfig.ccEnabled.Value) { CrowdControlMod.mls.LogInfo("Connected to Crowd Control"); }
+            // A new connection gets the effect visibility anew
+            updatedEffects = customPrefabsEffectsUpdate = false;
+            playerCount = 0;
             // Timer that drives the clock of timed effects
             var cbl = new TimerCallback(timeUpdate);
             // The timer starts now and fires every 200 ms until it is disposed in the finally
