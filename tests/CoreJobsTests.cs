@@ -26,9 +26,10 @@ public class CoreJobsTests : PluginTests
     public void AnswersRequestsByIdDropsKeepAlivesAndFailsUnknownCodes()
     {
         uint keepAlive = plugin.Send("", type: 255);
+        plugin.SendRaw("");
 
         AssertAnswer(plugin.Run("no_such_effect"), Failure, "Request error for 'no_such_effect'");
-        Assert.False(plugin.Received(keepAlive));
+        Assert.False(plugin.Received(m => (uint?)m["id"] == keepAlive));
     }
 
     [Fact]
@@ -101,6 +102,7 @@ public class CoreJobsTests : PluginTests
 
         Assert.InRange((int)paused["timeRemaining"], 200, 1800);
         Assert.Equal((int)paused["timeRemaining"], (int)resumed["timeRemaining"]);
+        Assert.False(plugin.Received(m => (uint?)m["id"] == (uint)answer["id"] && (int)m["status"] == Paused));
         Assert.True(TimedThread.isRunning(TimedType.FEATHER));
         AwaitFinished(answer);
         Assert.False(TimedThread.isRunning(TimedType.FEATHER));

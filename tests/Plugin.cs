@@ -111,9 +111,13 @@ public sealed class Plugin : IDisposable
     public uint Send(string code, int duration = 0, int type = 1)
     {
         uint id = nextId++;
-        var request = new { id, code, duration, viewer = "test", type };
-        app.Send(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(request) + '\0'));
+        SendRaw(JsonConvert.SerializeObject(new { id, code, duration, viewer = "test", type }));
         return id;
+    }
+
+    public void SendRaw(string message)
+    {
+        app.Send(Encoding.UTF8.GetBytes(message + '\0'));
     }
 
     // The next message that matches, taken out of the inbox
@@ -147,11 +151,11 @@ public sealed class Plugin : IDisposable
         return Answer(Send(code, duration));
     }
 
-    public bool Received(uint id)
+    public bool Received(Func<JObject, bool> match)
     {
         lock (inbox)
         {
-            return inbox.Any(m => (uint?)m["id"] == id);
+            return inbox.Any(match);
         }
     }
 

@@ -25,6 +25,23 @@ namespace BepinControl.RPCCommands
             public Dictionary<string, object> payload;
         }
 
+        // What the host runs for each message type
+        private static readonly Dictionary<string, Action<NetworkMessage>> triggers = new Dictionary<string, Action<NetworkMessage>>
+        {
+            { "player_heal", m => _ = PlayerHealEffect.Trigger(m) },
+            { "player_hurt", m => _ = PlayerHurtEffect.Trigger(m) },
+            { "player_revive", m => _ = PlayerReviveEffect.Trigger(m) },
+            { "player_teleport", m => _ = PlayerTeleportEffect.Trigger(m) },
+            { "spawn_enemy", SpawnEnemyEffect.Trigger },
+            { "spawn_custom", m => _ = SpawnCustomItemEffect.Trigger(m) },
+            { "spawn_collectable", m => _ = SpawnCollectableEffect.Trigger(m) },
+            { "close_doors", m => _ = CloseAllDoors.Trigger(m) },
+            { "destroy_random_item", m => _ = DamageRandomValuableEffect.Trigger(m) },
+            { "override_voice", m => _ = PlayerVoiceOverrideEffect.Trigger(m) },
+            { "update_haul", m => _ = UpdateHaulGoalEffect.Trigger(m) },
+            { "upgrade_player", m => _ = UpgradePlayerEffect.Trigger(m) }
+        };
+
         // Waiting effects, by request id
         private static readonly Dictionary<uint, Action<CrowdResponse.Status>> responders = new Dictionary<uint, Action<CrowdResponse.Status>>();
 
@@ -98,51 +115,17 @@ namespace BepinControl.RPCCommands
                 return;
             }
 
-            switch (message.type)
+            if (message.type == "CC_CONNECT")
             {
-                case "CC_CONNECT":
-                    // Effects run only for a mod of the host's own version
-                    if (Convert.ToString(message.payload["version"]) == CrowdControlMod.modVersion)
-                    {
-                        SendToPlayer("CC_ACTIVATE", message.id, message.senderID, null);
-                    }
-                    break;
-                case "player_heal":
-                    _ = PlayerHealEffect.Trigger(message);
-                    break;
-                case "player_hurt":
-                    _ = PlayerHurtEffect.Trigger(message);
-                    break;
-                case "player_revive":
-                    _ = PlayerReviveEffect.Trigger(message);
-                    break;
-                case "player_teleport":
-                    _ = PlayerTeleportEffect.Trigger(message);
-                    break;
-                case "spawn_enemy":
-                    SpawnEnemyEffect.Trigger(message);
-                    break;
-                case "spawn_custom":
-                    _ = SpawnCustomItemEffect.Trigger(message);
-                    break;
-                case "spawn_collectable":
-                    _ = SpawnCollectableEffect.Trigger(message);
-                    break;
-                case "close_doors":
-                    _ = CloseAllDoors.Trigger(message);
-                    break;
-                case "destroy_random_item":
-                    _ = DamageRandomValuableEffect.Trigger(message);
-                    break;
-                case "override_voice":
-                    _ = PlayerVoiceOverrideEffect.Trigger(message);
-                    break;
-                case "update_haul":
-                    _ = UpdateHaulGoalEffect.Trigger(message);
-                    break;
-                case "upgrade_player":
-                    _ = UpgradePlayerEffect.Trigger(message);
-                    break;
+                // Effects run only for a mod of the host's own version
+                if (Convert.ToString(message.payload["version"]) == CrowdControlMod.modVersion)
+                {
+                    SendToPlayer("CC_ACTIVATE", message.id, message.senderID, null);
+                }
+            }
+            else if (triggers.TryGetValue(message.type, out Action<NetworkMessage> trigger))
+            {
+                trigger(message);
             }
         }
     }
