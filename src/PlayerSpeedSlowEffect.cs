@@ -28,7 +28,7 @@ public class PlayerSpeedSlowEffect : BaseEffect
             return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Decrease Player Speed is already active.");
 
         if (TimedThread.isRunning(TimedType.DISABLE_INPUT))
-            return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Cannot Increase Speed while Disable Input is active.");
+            return new CrowdResponse(request.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Cannot Decrease Speed while Disable Input is active.");
 
         TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 

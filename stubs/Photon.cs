@@ -14,14 +14,11 @@ namespace ExitGames.Client.Photon
     {
         public byte Code;
         public object CustomData;
-        public int Sender;
     }
 
     public struct SendOptions
     {
-        public bool Reliability;
-
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
 
@@ -36,13 +33,11 @@ namespace Photon.Realtime
         }
 
         public int ActorNumber { get; }
-        public string NickName { get; set; }
+        public string NickName { get; }
     }
 
     public enum ReceiverGroup
     {
-        Others = 0,
-        All = 1,
         MasterClient = 2
     }
 
@@ -90,16 +85,14 @@ namespace Photon.Pun
             {
                 return false;
             }
-            IEnumerable<Player> receivers = raiseEventOptions.TargetActors != null
-                ? PlayerList.Where(p => raiseEventOptions.TargetActors.Contains(p.ActorNumber))
-                : raiseEventOptions.Receivers == ReceiverGroup.MasterClient ? new[] { MasterClient }
-                : raiseEventOptions.Receivers == ReceiverGroup.All ? PlayerList
-                : PlayerList.Where(p => p != LocalPlayer);
-            if (receivers.Contains(LocalPlayer))
+            bool toLocal = raiseEventOptions.TargetActors != null
+                ? raiseEventOptions.TargetActors.Contains(LocalPlayer.ActorNumber)
+                : IsMasterClient;
+            if (toLocal)
             {
                 lock (incoming)
                 {
-                    incoming.Enqueue(new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalPlayer.ActorNumber });
+                    incoming.Enqueue(new EventData { Code = eventCode, CustomData = eventContent });
                 }
             }
             return true;

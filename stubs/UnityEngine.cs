@@ -305,14 +305,12 @@ namespace UnityEngine
         public float r;
         public float g;
         public float b;
-        public float a;
 
-        public Color(float r, float g, float b, float a = 1f)
+        public Color(float r, float g, float b)
         {
             this.r = r;
             this.g = g;
             this.b = b;
-            this.a = a;
         }
 
         public static Color red => new Color(1, 0, 0);

@@ -53,9 +53,9 @@ public class EffectJobsTests : PluginTests
     }
 
     [Theory]
-    [InlineData("player_fast", "speed", 2.5f, 1.35f)]
-    [InlineData("player_slow", "time scale", 0.1f, 0.65f)]
-    public void SpeedEffectsChangeSpeedAndTheVoiceThroughTheHost(string code, string change, float multiplier, float pitch)
+    [InlineData("player_fast", "speed", 1.35f)]
+    [InlineData("player_slow", "time scale", 0.65f)]
+    public void SpeedEffectsChangeSpeedAndTheVoiceThroughTheHost(string code, string change, float pitch)
     {
         JObject answer = RunTimed(code, 1000);
 

@@ -36,6 +36,7 @@ public class RulesTests : PluginTests
         AssertAnswer(plugin.Run("player_antigravity", 1000), Failure, "Cannot enable Anti-Gravity while Disable Input is active.");
         AssertAnswer(plugin.Run("player_disablecrouch", 1000), Failure, "Cannot disable Crouch when Disable Input is active.");
         AssertAnswer(plugin.Run("player_feather", 1000), Failure, "Cannot activate Low Gravity while Disabled Input is active.");
+        AssertAnswer(plugin.Run("player_slow", 1000), Failure, "Cannot Decrease Speed while Disable Input is active.");
         AssertAnswer(plugin.Run("player_disableinput", 1000), Failure, "Disable input is already active.");
         AwaitFinished(answer);
     }
@@ -90,12 +91,12 @@ public class RulesTests : PluginTests
     }
 
     [Fact]
-    public void HostRefusesUnknownItemsAndGoalsOutOfRange()
+    public async Task HostRefusesUnknownItemsAndGoalsOutOfRange()
     {
         TaskCompletionSource<CrowdResponse.Status> answer = new();
         MessageHandler.AddResponder(7, status => answer.SetResult(status));
         MessageHandler.SendMessageToHost("spawn_collectable", 7, 1, 1, new Dictionary<string, object> { { "item", "ItemNoSuchThing" }, { "activate", false } });
-        Assert.Equal(CrowdResponse.Status.STATUS_FAILURE, answer.Task.Result);
+        Assert.Equal(CrowdResponse.Status.STATUS_FAILURE, await answer.Task.WaitAsync(System.TimeSpan.FromSeconds(5)));
 
         plugin.Game(() => Object.FindObjectOfType<ExtractionPoint>().haulGoal = 1);
         AssertAnswer(plugin.Run("decrease_loot_goal"), Failure);
