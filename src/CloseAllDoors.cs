@@ -40,9 +40,9 @@ public class CloseAllDoors : BaseEffect
             {
                 try
                 {
-                    // FindObjectsOfTypeAll also returns inactive objects and assets. The
-                    // parent-name filter below limits this to doors.
-                    var allHinges = Resources.FindObjectsOfTypeAll<PhysGrabHinge>().ToList();
+                    // Only the active hinges of the loaded scene: prefab assets and inactive
+                    // doors are left alone. The parent-name filter below limits this to doors.
+                    var allHinges = UnityEngine.Object.FindObjectsOfType<PhysGrabHinge>().ToList();
                     
                     if (allHinges.Count == 0)
                     {

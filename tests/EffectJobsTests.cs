@@ -163,7 +163,15 @@ public class EffectJobsTests : PluginTests
         AssertAnswer(plugin.Run("closeAllDoors"), Success);
         Assert.True(Plugin.Field<bool>(hinge, "closed"));
 
+        // An open door that is not in the scene, as a prefab is
+        GameObject prefab = new GameObject("Manor Door");
+        prefab.SetActive(false);
+        PhysGrabHinge prefabHinge = new GameObject("Hinge").AddComponent<PhysGrabHinge>();
+        prefabHinge.transform.parent = prefab.transform;
         AssertAnswer(plugin.Run("closeAllDoors"), Failure);
+        Assert.False(Plugin.Field<bool>(prefabHinge, "closed"));
+        Object.Destroy(prefabHinge);
+        Object.Destroy(prefab);
     }
 
     [Fact]
