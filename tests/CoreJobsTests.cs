@@ -46,6 +46,11 @@ public class CoreJobsTests : PluginTests
         plugin.Game(() => Plugin.SetField(TruckScreenText.instance, "started", false));
         AssertAnswer(plugin.Run("player_drain_energy"), Retry, "");
 
+        // No truck screen to read: the request fails and the connection stays
+        plugin.Fresh();
+        plugin.Game(() => TruckScreenText.instance = null);
+        AssertAnswer(plugin.Run("player_drain_energy"), Failure, "Request error for 'player_drain_energy'");
+
         plugin.Fresh();
         plugin.Game(() => RunManager.instance = null);
         AssertAnswer(plugin.Run("player_drain_energy"), Failure, "Game is not ready.");
@@ -106,5 +111,13 @@ public class CoreJobsTests : PluginTests
         Assert.True(TimedThread.isRunning(TimedType.FEATHER));
         AwaitFinished(answer);
         Assert.False(TimedThread.isRunning(TimedType.FEATHER));
+
+        // A truck screen that can't be read counts as not ready too
+        answer = RunTimed("player_feather", 1000);
+        TruckScreenText screen = TruckScreenText.instance;
+        plugin.Game(() => TruckScreenText.instance = null);
+        plugin.Answer((uint)answer["id"], Paused);
+        plugin.Game(() => TruckScreenText.instance = screen);
+        AwaitFinished(answer);
     }
 }

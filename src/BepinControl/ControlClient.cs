@@ -1641,7 +1641,17 @@ namespace BepinControl
             // visibility) are driven by this timer as well.
             inGame = true;
 
-            (bool ready, string reason) = IsReady();
+            bool ready;
+            try
+            {
+                (ready, _) = IsReady();
+            }
+            catch (Exception)
+            {
+                // A game state that can't be read, or a send on a closed socket, counts as not
+                // ready; the timer runs on
+                ready = false;
+            }
             if (!ready) { inGame = false; };
 
             // While not ready, addTime(200) pushes timed effects forward by one tick, so a paused
@@ -1785,9 +1795,10 @@ namespace BepinControl
                             result.Send(ControlClient.Socket);
                         }
                     }
-                    catch (KeyNotFoundException)
+                    catch (Exception)
                     {
-                        // Send a failure on keys we can't find
+                        // Send a failure on keys we can't find, and when the effect or IsReady
+                        // throws; a socket error throws again here and reaches the catch below
                         new CrowdResponse(req.GetReqID(), CrowdResponse.Status.STATUS_FAILURE, "Request error for '" + code + "'").Send(ControlClient.Socket);
                     }
                 }
