@@ -74,31 +74,6 @@ namespace BepinControl.Effects
                         }
 
                         targetAvatar.Spawn(position, targetAvatar.transform.rotation);
-                        // TrySetResult ignores a completion once the task is already done, so the
-                        // first queued action to finish decides the reply.
-                        tcs.TrySetResult(true);
-                    }
-                    catch (Exception ex)
-                    {
-                        CrowdControlMod.mls.LogError($"Error reviving player: {ex}");
-                        tcs.TrySetResult(false);
-                    }
-                });
-
-                CrowdControlMod.ActionQueue.Enqueue(() =>
-                {
-                    try
-                    {
-                        if (isDead && deathHead != null)
-                        {
-                            var phys = deathHead.GetComponent<PhysGrabObject>();
-                            if (phys != null)
-                            {
-                                phys.Teleport(position, targetAvatar.transform.rotation);
-                            }
-                        }
-
-                        targetAvatar.Spawn(position, targetAvatar.transform.rotation);
                         tcs.TrySetResult(true);
                     }
                     catch (Exception ex)
