@@ -20,7 +20,7 @@ namespace BepinControl.Effects
         /// </summary>
         public static async Task Trigger(MessageHandler.NetworkMessage message)
         {
-            var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var tcs = new TaskCompletionSource<bool?>(TaskCreationOptions.RunContinuationsAsynchronously);
             try
             {
                 CrowdControlMod.ActionQueue.Enqueue(() =>
@@ -40,7 +40,7 @@ namespace BepinControl.Effects
                             MessageHandler.SendResponse(
                                 message.id, message.senderID,
                                 CrowdResponse.Status.STATUS_FAILURE, "");
-                            tcs.TrySetResult(false);
+                            tcs.TrySetResult(null);
                             return;
                         }
 
@@ -49,7 +49,7 @@ namespace BepinControl.Effects
                             MessageHandler.SendResponse(
                                 message.id, message.senderID,
                                 CrowdResponse.Status.STATUS_FAILURE, "Extraction Goal not set yet!");
-                            tcs.TrySetResult(false);
+                            tcs.TrySetResult(null);
                             return;
                         }
 
@@ -67,7 +67,7 @@ namespace BepinControl.Effects
                                     message.id, message.senderID,
                                     CrowdResponse.Status.STATUS_FAILURE,
                                     decrease ? "Cannot decrease the goal past $1" : "Cannot increase the goal past $100,000,000");
-                            tcs.TrySetResult(false);
+                            tcs.TrySetResult(null);
                             return;
                         }
 
@@ -89,10 +89,13 @@ namespace BepinControl.Effects
                 tcs.TrySetResult(false);
             }
 
-            bool success = await tcs.Task;
+            bool? success = await tcs.Task;
+            // null: a failure with its reason was answered inside the action
+            if (success == null)
+                return;
             MessageHandler.SendResponse(
                 message.id, message.senderID,
-                success ? CrowdResponse.Status.STATUS_SUCCESS : CrowdResponse.Status.STATUS_FAILURE, "");
+                success == true ? CrowdResponse.Status.STATUS_SUCCESS : CrowdResponse.Status.STATUS_FAILURE, "");
         }
 
         public UpdateHaulGoalEffect(ControlClient client, CrowdRequest request) : base(client, request) { }
