@@ -45,10 +45,7 @@ public class SpawnCustomItemEffect : BaseEffect
             {
                 try
                 {
-                    // SpawnItem queues the real spawn again. tcs therefore completes once that
-                    // spawn is queued, not once the object exists.
-                    SpawnItem(item, playerAvatar.transform.position, playerAvatar.transform.forward, playerAvatar.transform.rotation);
-                    tcs.TrySetResult(true);
+                    tcs.TrySetResult(SpawnItem(item, playerAvatar.transform.position, playerAvatar.transform.forward, playerAvatar.transform.rotation));
                 }
                 catch (Exception ex)
                 {
@@ -165,67 +162,64 @@ public class SpawnCustomItemEffect : BaseEffect
     public static bool SpawnItem(string item, Vector3 playerPosition, Vector3 playerForward, Quaternion rotation)
     {
         bool success = false;
-        CrowdControlMod.ActionQueue.Enqueue(() =>
-        {
-            try {
-                // Spawn 1 unit ahead. If something lies within 1.5 units ahead, spawn 1 unit
-                // behind instead.
-                float dist = 1.0f;
-                RaycastHit forwardHit;
-                if (Physics.Raycast(playerPosition, playerForward, out forwardHit, dist + 0.5f))
-                {
-                    dist = -1.0f;
-                }
-
-                Vector3 spawnPosition = playerPosition + (playerForward * dist);
-
-                RaycastHit hit;
-                // Drop onto the floor: cast down from 2 units above, up to 10 units, and place the
-                // item 0.1 above the hit. With no hit, the height is left unchanged.
-                if (Physics.Raycast(spawnPosition + Vector3.up * 2.0f, Vector3.down, out hit, 10.0f))
-                {
-                    spawnPosition = hit.point + Vector3.up * 0.1f;
-                }
-
-                var itemRotation = Quaternion.identity;
-
-                GameObject prefab = null;
-                string spawnPath = "";
-                // An unmatched item leaves prefab null. GetComponent then throws, and the
-                // exception is logged below.
-                switch (item)
-                {
-                    case "Bread":
-                        prefab = CrowdControlMod.breadPrefab;
-                        spawnPath = "Valuables/Bread";
-                        break;
-                    case "Milk":
-                        prefab = CrowdControlMod.milkPrefab;
-                        spawnPath = "Valuables/Milk";
-                        break;
-                    case "Eggs":
-                        prefab = CrowdControlMod.eggsPrefab;
-                        spawnPath = "Valuables/Eggs";
-                        break;
-                }
-
-                var valuable = prefab.GetComponent<ValuableObject>();
-
-                // A room object belongs to the room rather than a player, and PUN allows only the
-                // master client to create one.
-                var valuableObject = PhotonNetwork.InstantiateRoomObject(
-                    spawnPath,
-                    spawnPosition,
-                    itemRotation
-                );
-
-                success = valuableObject != null;
-            }
-            catch (Exception ex)
+        try {
+            // Spawn 1 unit ahead. If something lies within 1.5 units ahead, spawn 1 unit
+            // behind instead.
+            float dist = 1.0f;
+            RaycastHit forwardHit;
+            if (Physics.Raycast(playerPosition, playerForward, out forwardHit, dist + 0.5f))
             {
-                CrowdControlMod.mls.LogInfo($"Failed to spawn item: {ex}");
+                dist = -1.0f;
             }
-        });
+
+            Vector3 spawnPosition = playerPosition + (playerForward * dist);
+
+            RaycastHit hit;
+            // Drop onto the floor: cast down from 2 units above, up to 10 units, and place the
+            // item 0.1 above the hit. With no hit, the height is left unchanged.
+            if (Physics.Raycast(spawnPosition + Vector3.up * 2.0f, Vector3.down, out hit, 10.0f))
+            {
+                spawnPosition = hit.point + Vector3.up * 0.1f;
+            }
+
+            var itemRotation = Quaternion.identity;
+
+            GameObject prefab = null;
+            string spawnPath = "";
+            // An unmatched item leaves prefab null. GetComponent then throws, and the
+            // exception is logged below.
+            switch (item)
+            {
+                case "Bread":
+                    prefab = CrowdControlMod.breadPrefab;
+                    spawnPath = "Valuables/Bread";
+                    break;
+                case "Milk":
+                    prefab = CrowdControlMod.milkPrefab;
+                    spawnPath = "Valuables/Milk";
+                    break;
+                case "Eggs":
+                    prefab = CrowdControlMod.eggsPrefab;
+                    spawnPath = "Valuables/Eggs";
+                    break;
+            }
+
+            var valuable = prefab.GetComponent<ValuableObject>();
+
+            // A room object belongs to the room rather than a player, and PUN allows only the
+            // master client to create one.
+            var valuableObject = PhotonNetwork.InstantiateRoomObject(
+                spawnPath,
+                spawnPosition,
+                itemRotation
+            );
+
+            success = valuableObject != null;
+        }
+        catch (Exception ex)
+        {
+            CrowdControlMod.mls.LogInfo($"Failed to spawn item: {ex}");
+        }
 
         return success;
     }
