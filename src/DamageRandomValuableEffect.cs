@@ -140,6 +140,7 @@ namespace BepinControl.Effects
             }
             catch (Exception)
             {
+                MessageHandler.RemoveResponder(request.id);
                 return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Unable to destory item.");
             }
         }

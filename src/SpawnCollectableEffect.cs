@@ -108,6 +108,7 @@ public class SpawnCollectableEffect : BaseEffect
             RemoveResponder(request.GetReqID());
         }
         catch(Exception) {
+            RemoveResponder(request.GetReqID());
             status = CrowdResponse.Status.STATUS_FAILURE;
             msg = "Failed to spawn item";
         }

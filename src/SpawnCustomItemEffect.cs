@@ -140,6 +140,7 @@ public class SpawnCustomItemEffect : BaseEffect
             RemoveResponder(request.GetReqID());
         }
         catch(Exception) {
+            RemoveResponder(request.GetReqID());
             status = CrowdResponse.Status.STATUS_FAILURE;
             msg = "Failed to spawn item";
         }

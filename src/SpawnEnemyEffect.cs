@@ -102,6 +102,7 @@ public class SpawnEnemyEffect : BaseEffect
             RemoveResponder(request.GetReqID());
         }
         catch(Exception) {
+            RemoveResponder(request.GetReqID());
             status = CrowdResponse.Status.STATUS_FAILURE;
             msg = "Failed to spawn enemy.";
         }
