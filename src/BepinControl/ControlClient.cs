@@ -1433,7 +1433,7 @@ namespace BepinControl
                 // the host's reply to it.
                 RPCCommands.MessageHandler.SendMessageToHost("CC_CONNECT", 0, Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber, 0, new Dictionary<string, object>()
                 {
-                    { "version", "1.3.0.0" }
+                    { "version", CrowdControlMod.modVersion }
                 });
             }
 
@@ -1537,10 +1537,9 @@ namespace BepinControl
             updatedEffects = customPrefabsEffectsUpdate = false;
             playerCount = 0;
             // Timer that drives the clock of timed effects
-            var cbl = new TimerCallback(timeUpdate);
             // The timer starts now and fires every 200 ms until it is disposed in the finally
             // block; timeUpdate assumes this same 200 ms period.
-            Timer timer = new Timer(cbl, null, 0, 200);
+            Timer timer = new Timer(timeUpdate, null, 0, 200);
             try
             {
                 while (Running)
