@@ -52,11 +52,11 @@ public class CloseAllDoors : BaseEffect
 
                     var closedField = typeof(PhysGrabHinge).GetField("closed", BindingFlags.NonPublic | BindingFlags.Instance);
                     var closeImpulseMethod = typeof(PhysGrabHinge).GetMethod("CloseImpulse", BindingFlags.NonPublic | BindingFlags.Instance);
-                    var getPhysGrabObject = typeof(PhysGrabHinge).GetField("physGrabObject", BindingFlags.NonPublic | BindingFlags.Instance);
+                    var physGrabObjectField = typeof(PhysGrabHinge).GetField("physGrabObject", BindingFlags.NonPublic | BindingFlags.Instance);
 
                     // If any reflected member is missing, the request fails rather than touching
                     // any hinge.
-                    if (closedField == null || closeImpulseMethod == null || getPhysGrabObject == null)
+                    if (closedField == null || closeImpulseMethod == null || physGrabObjectField == null)
                     {
                         tcs.TrySetResult(false);
                         return;
@@ -75,7 +75,7 @@ public class CloseAllDoors : BaseEffect
                         }
 
                         bool isClosed = (bool)closedField.GetValue(hinge);
-                        var physGrabObject = getPhysGrabObject.GetValue(hinge) as PhysGrabObject;
+                        var physGrabObject = physGrabObjectField.GetValue(hinge) as PhysGrabObject;
 
                         if (!isClosed)
                         {

@@ -101,16 +101,16 @@ namespace BepinControl.Effects
                     CrowdControlMod.ActionQueue.Enqueue(() =>
                     {
                         if (random){
-                            MissionUI missionUI1 = MyBox.Singleton<MissionUI>.Instance;
-                            if (missionUI1 != null)
+                            MissionUI missionUI = MyBox.Singleton<MissionUI>.Instance;
+                            if (missionUI != null)
                             {
-                                missionUI1.MissionText("CC Damage " + photonView.Owner.NickName + "!", Color.red, Color.red, 1.0f);
+                                missionUI.MissionText("CC Damage " + photonView.Owner.NickName + "!", Color.red, Color.red, 1.0f);
                             }
                         }
                         else
                         {
-                        MissionUI missionUI1 = MyBox.Singleton<MissionUI>.Instance;
-                        missionUI1?.MissionText("CC Damage Taken", Color.red, Color.red, 1.0f);
+                        MissionUI missionUI = MyBox.Singleton<MissionUI>.Instance;
+                        missionUI?.MissionText("CC Damage Taken", Color.red, Color.red, 1.0f);
                         }
                     });
                 }

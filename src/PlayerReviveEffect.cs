@@ -108,8 +108,8 @@ namespace BepinControl.Effects
                 {
                     CrowdControlMod.ActionQueue.Enqueue(() =>
                     {
-                        MissionUI missionUI1 = MyBox.Singleton<MissionUI>.Instance;
-                        missionUI1?.MissionText("CC Revived " + photonView.Owner.NickName, Color.green, Color.green, 1.0f);
+                        MissionUI missionUI = MyBox.Singleton<MissionUI>.Instance;
+                        missionUI?.MissionText("CC Revived " + photonView.Owner.NickName, Color.green, Color.green, 1.0f);
                     });
                 }
                 return CreateResponse(result, "");

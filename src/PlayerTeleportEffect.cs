@@ -176,12 +176,12 @@ namespace BepinControl.Effects
                 {
                     CrowdControlMod.ActionQueue.Enqueue(() =>
                     {
-                        var missionText = MissionUI.Instance;
+                        var missionUI = MissionUI.Instance;
                         // The announcement only appears for codes containing "random". It is
                         // queued because MissionUI is touched on the main thread.
                         if (isRandom)
                         {
-                            missionText?.MissionText($"CC Teleported {photonSourceView.Owner.NickName} to {photonViewTarget.Owner.NickName}!", Color.red, Color.red, 1f);
+                            missionUI?.MissionText($"CC Teleported {photonSourceView.Owner.NickName} to {photonViewTarget.Owner.NickName}!", Color.red, Color.red, 1f);
                         }
                     });
                 }
@@ -231,15 +231,15 @@ namespace BepinControl.Effects
 
             try
             {
-                var random = HelperUtils.FindRandomExtractionPoint().Result;
-                if (random == null)
+                var extractionPoint = HelperUtils.FindRandomExtractionPoint().Result;
+                if (extractionPoint == null)
                 {
                     // The responder is already registered at this point, so it has to be removed
                     // before this early return.
                     RPCCommands.MessageHandler.RemoveResponder(request.id);
                     return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "No Extraction Points found.");
                 }
-                var pos = random.transform.position;
+                var pos = extractionPoint.transform.position;
                 // The position sent is 5 units above the extraction point's origin. A point at y =
                 // 2 sends y = 7.
                 pos.y += 5.0f;
@@ -265,10 +265,10 @@ namespace BepinControl.Effects
                 {
                     CrowdControlMod.ActionQueue.Enqueue(() =>
                     {
-                        var missionText = MissionUI.Instance;
+                        var missionUI = MissionUI.Instance;
                         if (isRandom)
                         {
-                            missionText?.MissionText($"CC Teleported {photonSourceView.Owner.NickName} to Extractor!", Color.red, Color.red, 1f);                        
+                            missionUI?.MissionText($"CC Teleported {photonSourceView.Owner.NickName} to Extractor!", Color.red, Color.red, 1f);                        
                         }
                     });
                 }

@@ -24,7 +24,7 @@ public class PlayerVoiceOverrideEffect : BaseEffect
     {
         try
         {
-            int avatarviewID = message.targetActor;
+            int targetActor = message.targetActor;
             string pitchcode = Convert.ToString(message.payload["pitch"]);
             // Any pitch code containing "low" gives 0.65. Anything else, including an unknown
             // code, gives 1.35.
@@ -32,7 +32,7 @@ public class PlayerVoiceOverrideEffect : BaseEffect
             // Whole seconds, as computed by Execute (for example, 15000 ms was sent as 15).
             float duration = Convert.ToInt32(message.payload["duration"]);
 
-            PlayerAvatar playerAvatar = await HelperUtils.FindPlayerAvatarByNumber(avatarviewID);
+            PlayerAvatar playerAvatar = await HelperUtils.FindPlayerAvatarByNumber(targetActor);
 
             if (playerAvatar == null)
             {

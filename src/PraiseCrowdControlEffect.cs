@@ -71,8 +71,8 @@ namespace BepinControl.Effects
 
                     // The integer Range excludes its maximum, so with six lines the index is 0 to
                     // 5 and always valid.
-                    var randObj = UnityEngine.Random.Range(0, randomPraiseMessage.Count);
-                    var praiseMessage = randomPraiseMessage[randObj];
+                    var randomIndex = UnityEngine.Random.Range(0, randomPraiseMessage.Count);
+                    var praiseMessage = randomPraiseMessage[randomIndex];
                     
                     // make the player say it in chat
                     if (ChatManager.instance != null)
@@ -106,8 +106,8 @@ namespace BepinControl.Effects
 
             // The timer thread starts even when the effect failed, so PRAISE is blocked for 3000
             // ms either way. Keep this duration equal to the one in TimedResponse.
-            Thread tt = new Thread(new ThreadStart(new TimedThread(this.request.GetReqID(), TimedType.PRAISE, 3000).Run));
-            tt.Start();
+            Thread thread = new Thread(new ThreadStart(new TimedThread(this.request.GetReqID(), TimedType.PRAISE, 3000).Run));
+            thread.Start();
             
             return new TimedResponse(this.request.GetReqID(),3000, status ? CrowdResponse.Status.STATUS_SUCCESS : CrowdResponse.Status.STATUS_FAILURE);
         }

@@ -23,10 +23,10 @@ public class SpawnCustomItemEffect : BaseEffect
     {
         try
         {
-            int avatarviewID = message.targetActor;
+            int targetActor = message.targetActor;
             string item = Convert.ToString(message.payload["item"]);
 
-            PlayerAvatar playerAvatar = await HelperUtils.FindPlayerAvatarByNumber(avatarviewID, ignoreDead: true);
+            PlayerAvatar playerAvatar = await HelperUtils.FindPlayerAvatarByNumber(targetActor, ignoreDead: true);
 
             if (playerAvatar == null)
             {

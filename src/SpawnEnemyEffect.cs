@@ -252,16 +252,16 @@ public class SpawnEnemyEffect : BaseEffect
                     // Matches on the first spawn object's PrefabName only, and the first match is
                     // spawned. An enemy with no spawn objects throws here and is reported as
                     // failure.
-                    var slowWalkers = Enemies
+                    var matchingEnemies = Enemies
                         .AllEnemies.Where(p => p.spawnObjects[0].PrefabName == search)
                         .ToList();
 
-                    foreach (EnemySetup k in Enemies.AllEnemies)
+                    foreach (EnemySetup enemySetup in Enemies.AllEnemies)
                     {
-                        CrowdControlMod.mls.LogInfo($"entry {k.spawnObjects[0].PrefabName}");
+                        CrowdControlMod.mls.LogInfo($"entry {enemySetup.spawnObjects[0].PrefabName}");
                     }
 
-                    if (slowWalkers.Count == 0)
+                    if (matchingEnemies.Count == 0)
                     {
                         CrowdControlMod.mls.LogInfo("could not find enemy");
                         // Thrown only to reach the catch that sends the failure response.
@@ -271,7 +271,7 @@ public class SpawnEnemyEffect : BaseEffect
                     CrowdControlMod.mls.LogInfo("calling spawnenemy");
                     // Spawns at the target's position and facing.
                     Enemies.SpawnEnemy(
-                        slowWalkers[0],
+                        matchingEnemies[0],
                         playerAvatar.transform.position,
                         playerAvatar.transform.rotation
                     );

@@ -133,7 +133,7 @@ namespace BepinControl.Effects
             if (string.IsNullOrEmpty(code)) return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Invalid upgrade type");
             // The owner of the chosen avatar's view, so a random target is addressed by that
             // player's actor number rather than the local one.
-            int senderID = view.Owner.ActorNumber;
+            int targetActor = view.Owner.ActorNumber;
             var upgradeTypes = new Dictionary<string, string>
             {
                 { "energy", "Energy" },
@@ -155,7 +155,7 @@ namespace BepinControl.Effects
                 // The responder is registered before sending, so a reply that arrives quickly
                 // still finds it.
                 MessageHandler.AddResponder(request.id, status => tcs.SetResult(status));
-                MessageHandler.SendMessageToHost("upgrade_player", request.id, localActorNumber, senderID,
+                MessageHandler.SendMessageToHost("upgrade_player", request.id, localActorNumber, targetActor,
                     payload: new Dictionary<string, object> { { "upgrade", code } }
                 );
                 // Blocks for at most SERVER_TIMEOUT. A timeout returns RETRY. The responder is
