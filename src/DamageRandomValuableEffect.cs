@@ -117,14 +117,12 @@ namespace BepinControl.Effects
         /// </summary>
         public override CrowdResponse Execute()
         {
-            bool isRandom = request.code.ToLowerInvariant().Contains("random_");
             int localActorNumber = Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber;
-            int senderID = localActorNumber;
             try
             {
                 var tcs = new TaskCompletionSource<CrowdResponse.Status>();
                 MessageHandler.AddResponder(request.id, status => tcs.SetResult(status));
-                MessageHandler.SendMessageToHost("destroy_random_item", request.id, localActorNumber, senderID);
+                MessageHandler.SendMessageToHost("destroy_random_item", request.id, localActorNumber, localActorNumber);
 
                 // Same timeout rule as the other host requests: no reply within SERVER_TIMEOUT
                 // gives RETRY.

@@ -67,7 +67,7 @@ namespace BepinControl.Effects
             var targetPlayer = HelperUtils.FindPlayerAvatarByNumber(callerActor, ignoreDead: true, returnRandom: random).Result;
             if (targetPlayer == null)
                 return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Player is unable to be healed.");
-            PhotonView photonView = targetPlayer.GetComponent<PhotonView>()!;
+            PhotonView photonView = targetPlayer.GetComponent<PhotonView>();
             if (photonView == null)
                 return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Player is unable to be healed.");
             var targetActor = photonView.Owner.ActorNumber;

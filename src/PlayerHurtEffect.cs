@@ -79,7 +79,7 @@ namespace BepinControl.Effects
             var targetPlayer = HelperUtils.FindPlayerAvatarByNumber(callerActor, ignoreDead: true, returnRandom: random).Result;
             if (targetPlayer == null)
                 return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Player is unable to be hurt.");
-            PhotonView photonView = targetPlayer.GetComponent<PhotonView>()!;
+            PhotonView photonView = targetPlayer.GetComponent<PhotonView>();
             if (photonView == null)
                 return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Player is unable to be hurt.");
             var targetActor = photonView.Owner.ActorNumber;

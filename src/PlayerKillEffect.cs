@@ -14,7 +14,6 @@ public class PlayerKillEffect : BaseEffect
     /// </summary>
     public override CrowdResponse Execute()
     {
-        bool tempRandom = request.code.ToLowerInvariant().Contains("random_");
         bool success = false;
         int avatarID = PhotonNetwork.LocalPlayer?.ActorNumber ?? -1;
 

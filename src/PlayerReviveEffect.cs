@@ -82,7 +82,7 @@ namespace BepinControl.Effects
             var targetPlayer = HelperUtils.FindPlayerAvatarByNumber(callerActor, ignoreDead: false, returnRandom: random).Result;
             if (targetPlayer == null)
                 return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Failed to find player, are they alive?");
-            Photon.Pun.PhotonView photonView = targetPlayer.GetComponent<Photon.Pun.PhotonView>()!;
+            Photon.Pun.PhotonView photonView = targetPlayer.GetComponent<Photon.Pun.PhotonView>();
             if (photonView == null)
                 return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Failed to find player, are they alive?");
             if (photonView.isActiveAndEnabled)

@@ -138,7 +138,6 @@ namespace BepinControl.Effects
             // Snapshot of the target's position at request time. The rotation is not sent, because
             // the host spawns using the moved avatar's own rotation.
             var pos = targetAvatar.transform.position;
-            var rot = targetAvatar.transform.rotation;
 
             var tcs = new TaskCompletionSource<CrowdResponse.Status>();
 
@@ -189,7 +188,7 @@ namespace BepinControl.Effects
                 RPCCommands.MessageHandler.RemoveResponder(request.id);
                 return CreateResponse(status);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 RPCCommands.MessageHandler.RemoveResponder(request.id);
                 return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Failed to heal player");
@@ -276,7 +275,7 @@ namespace BepinControl.Effects
                 RPCCommands.MessageHandler.RemoveResponder(request.id);
                 return CreateResponse(status);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 RPCCommands.MessageHandler.RemoveResponder(request.id);
                 return CreateResponse(CrowdResponse.Status.STATUS_FAILURE, "Failed to heal player");

@@ -32,9 +32,6 @@ namespace BepinControl.Effects
             if (TimedThread.isRunning(TimedType.PRAISE))
                 return new CrowdResponse(this.request.GetReqID(),CrowdResponse.Status.STATUS_RETRY);
             
-            // Check if we need a random player
-            request.code.ToLowerInvariant().Contains("random_");
-            
             bool status = false;
             // -1 stands for "no local player" when LocalPlayer is null, and the effect fails right
             // away.
@@ -106,7 +103,7 @@ namespace BepinControl.Effects
 
             // The timer thread starts even when the effect failed, so PRAISE is blocked for 3000
             // ms either way. Keep this duration equal to the one in TimedResponse.
-            Thread thread = new Thread(new ThreadStart(new TimedThread(this.request.GetReqID(), TimedType.PRAISE, 3000).Run));
+            Thread thread = new Thread(new TimedThread(this.request.GetReqID(), TimedType.PRAISE, 3000).Run);
             thread.Start();
             
             return new TimedResponse(this.request.GetReqID(),3000, status ? CrowdResponse.Status.STATUS_SUCCESS : CrowdResponse.Status.STATUS_FAILURE);

@@ -106,16 +106,14 @@ namespace BepinControl.Effects
         /// </summary>
         public override CrowdResponse Execute()
         {
-            bool isRandom = request.code.ToLowerInvariant().Contains("random_");
             bool decrease = request.code.ToLowerInvariant().Contains("decrease_");
             int localActorNumber = Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber;
-            int senderID = localActorNumber;
 
             try
             {
                 var tcs = new TaskCompletionSource<CrowdResponse.Status>();
                 MessageHandler.AddResponder(request.id, status => tcs.SetResult(status));
-                MessageHandler.SendMessageToHost("update_haul", request.id, localActorNumber, senderID,
+                MessageHandler.SendMessageToHost("update_haul", request.id, localActorNumber, localActorNumber,
                     payload: new Dictionary<string, object> { { "decrease", decrease } });
 
                 if (tcs.Task.Wait(CrowdDelegates.SERVER_TIMEOUT))
